@@ -62,6 +62,12 @@ namespace Cyravo.CymeVo
       }
     #endregion
 
+    public void Clear()
+      {
+      // Empties the queue and forgets its files, as a new start with mustClean would.
+      Init(true);
+      }
+
     public T Extract()
       {
       T lResult = default(T);

@@ -1,0 +1,6 @@
+namespace Cyravo.CymeVo
+{
+    public interface INgvMessage
+    {
+    }
+}

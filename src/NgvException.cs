@@ -1,0 +1,12 @@
+using System;
+
+namespace Cyravo.CymeVo
+{
+    public class NgvException : ApplicationException
+    {
+        public NgvException(string message)
+            : base(message)
+        {
+        }
+    }
+}
