@@ -87,14 +87,29 @@ namespace Cyravo.CymeVo
 
         internal ListeSuiviPostal this[String eventType]
         {
+            get { return this[eventType, null, null]; }
+        }
+
+        /// <summary>
+        /// While the replay filter is set for the machine, only its target among the type's
+        /// subscribers is kept. The filter alters a copy, so the directory's own list keeps its
+        /// subscribers.
+        /// </summary>
+        internal ListeSuiviPostal this[String eventType, string machine, BoitePostaleFilter filtre]
+        {
             get
             {
                 ListeSuiviPostal listeSuiviPostal = null;
                 bool estNouvelle = true;
+                ListeBoitePostale abonnes = m_PagesJaunes[eventType];
+                if (filtre != null)
+                {
+                    abonnes = filtre.FilterList(machine, abonnes.Copie());
+                }
 
                 // A fresh tracking list is built on each lookup, so delivery works on a snapshot
                 // of the subscribers.
-                listeSuiviPostal = m_PagesJaunes[eventType].NewListeSuiviPostal(estNouvelle);
+                listeSuiviPostal = abonnes.NewListeSuiviPostal(estNouvelle);
                 
                 if (listeSuiviPostal.Count == 0)
                 {

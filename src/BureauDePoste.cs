@@ -236,7 +236,7 @@ namespace Cyravo.CymeVo
                         ev = ngsEvent.ToXml();
                     }
 
-                    ListeSuiviPostal suiviPostal = m_LAnnuaire[evType];
+                    ListeSuiviPostal suiviPostal = m_LAnnuaire[evType, machine, m_BoitePostaleFilter];
 
                     isOk = m_LeSacPostal.FireAndForget(ev, suiviPostal);
                 }

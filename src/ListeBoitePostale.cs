@@ -77,6 +77,21 @@ namespace Cyravo.CymeVo
 				}
 			}
 		}
+		internal ListeBoitePostale	Copie()
+		{
+			ListeBoitePostale copie = new ListeBoitePostale();
+
+			lock(m_Locker)
+			{
+				foreach(BoitePostale boite in m_Boites)
+				{
+					copie.AddBoitePostaleByObjectReference(boite);
+				}
+			}
+
+			return copie;
+		}
+
 		internal BoitePostale FindActiveBoitePostaleByHomonym(BoitePostale boite)
 		{
 			BoitePostale result = null;
