@@ -405,9 +405,9 @@ namespace Cyravo.CymeVo
                 // every reply in a chain points to the first message.
                 this.ParentId = innerNotif.Creator.Id;
                 this.ParentNotifId = innerNotif.CreatorNotifId;
-                // A parent with no origin is itself the start of the chain. Its OriginId is
-                // checked only against null, so an empty string is inherited as it is.
-                if (innerNotif.OriginId == null)
+                // A parent with no origin (null, or empty as parsed from XML) is itself the start
+                // of the chain.
+                if (String.IsNullOrEmpty(innerNotif.OriginId))
                 {
                     this.OriginId = this.ParentId;
                     this.OriginNotifId = this.ParentNotifId;

@@ -21,7 +21,7 @@ namespace Cyravo.CymeVo
 		/// <returns>Un code de notification</returns>
 		public INotifCode Create(INotif notif)
 		{
-			throw new NotImplementedException();
+			return new NotifCode(notif);
 		}
 		/// <summary>
 		/// Crée un code de notification à partir d'une structure NgvNotificationRow
@@ -73,7 +73,7 @@ namespace Cyravo.CymeVo
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
 			doc.LoadXml(xml);
-			XmlElement elem = doc.DocumentElement.SelectSingleNode("//NOTIF") as XmlElement;
+			XmlElement elem = doc.DocumentElement.SelectSingleNode("//NOTIFCODE") as XmlElement;
 			return CreateFromXml(elem);
 		}
 

@@ -109,9 +109,8 @@ namespace Cyravo.CymeVo
         /// </summary>
         public INotif Create(INotifCode notifCode)
         {
-            // This uses Notif's static default generator, not _UidGenerator. The same applies to
-            // the other Create overloads, which ignore a generator given to the factory.
-            return new Notif(this._Creator, notifCode);
+            // The overloads that generate an id use the factory's generator.
+            return new Notif(this._Creator, notifCode, this._UidGenerator);
         }
 
         /// <summary>
@@ -120,12 +119,12 @@ namespace Cyravo.CymeVo
         /// </summary>
         public INotif Create(INotifCode notifCode, string[] notifInfos)
         {
-            return new Notif(this._Creator, notifCode, notifInfos);
+            return new Notif(this._Creator, notifCode, notifInfos, this._UidGenerator);
         }
 
         public INotif Create(INotifCode notifCode, string[] notifInfos, INotif innerNotif)
         {
-            return new Notif(this._Creator, notifCode, notifInfos, innerNotif);
+            return new Notif(this._Creator, notifCode, notifInfos, innerNotif, this._UidGenerator);
         }
 
         public INotif Create(INotifCode notifCode, string[] notifInfos, string creatorNotifId)
@@ -168,7 +167,7 @@ namespace Cyravo.CymeVo
         /// <param name="originNotifId">    The UID of the originating Notif</param>
         public INotif CreateFromOriginNotifId(INotifCode notifCode, string[] notifInfos, INotifCreator originCreator, string originNotifId)
         {
-            return new Notif(this._Creator, notifCode, notifInfos, originCreator, originNotifId);
+            return new Notif(this._Creator, notifCode, notifInfos, originCreator, originNotifId, this._UidGenerator);
         }
 
         /// <summary>
