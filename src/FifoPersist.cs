@@ -351,8 +351,9 @@ namespace Cyravo.CymeVo
                     {
                     if (Capacity < lBackup.Count)
                       {
-                      // Il y a plus d'éléments que la capacité actuelle : on ne fait rien
+                      // Il y a plus d'éléments que la capacité actuelle : on garde celle de l'anneau
                       Trace.WriteLineIf(_Traqueur.TraceWarning, new Stamp("<FifoPersist/>: FIFO {0} ({1} existing elements, type=Loop) cannot be sized down to {2}.", Name, indMaxtmp, Capacity));
+                      Capacity = indMaxtmp;
                       }
                     else
                       {
@@ -419,11 +420,11 @@ namespace Cyravo.CymeVo
               else
                 {
                 Trace.WriteLineIf(_Traqueur.TraceWarning, new Stamp("<FifoPersist/>: FIFO {0} successfully reloaded. It has not been sized down to {1} as required, but is full up: {2} elements (type=Simple).", Name, Capacity, lBackup.Count));
-                // Capacity grows to the highest stored index. The next insert slot is then index
-                // Capacity + 1, which wraps to 0.
-                Capacity = n;
-                // On écrase le _InsertIndex de 0 ce qui ne change pas l'état.
-                _InsertIndex = 0;
+                // Capacity grows to the highest stored index, or to the element count when the run
+                // starts at slot 0, so one slot stays free. The next insert slot follows the run,
+                // wrapping to 0 past the last slot.
+                Capacity = Math.Max(n, lBackup.Count);
+                _InsertIndex = (n + 1) % (Capacity + 1);
                 }
               }
             else
