@@ -92,8 +92,7 @@ namespace Cyravo.CymeVo
 
         /// <summary>
         /// While the replay filter is set for the machine, only its target among the type's
-        /// subscribers is kept. The filter alters a copy, so the directory's own list keeps its
-        /// subscribers.
+        /// subscribers is kept; the directory's own list keeps its subscribers.
         /// </summary>
         internal ListeSuiviPostal this[String eventType, string machine, BoitePostaleFilter filtre]
         {
@@ -104,7 +103,7 @@ namespace Cyravo.CymeVo
                 ListeBoitePostale abonnes = m_PagesJaunes[eventType];
                 if (filtre != null)
                 {
-                    abonnes = filtre.FilterList(machine, abonnes.Copie());
+                    abonnes = filtre.FilterList(machine, abonnes);
                 }
 
                 // A fresh tracking list is built on each lookup, so delivery works on a snapshot

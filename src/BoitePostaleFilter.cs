@@ -33,8 +33,9 @@ namespace Cyravo.CymeVo
                     // case-insensitive.
                     if (m_Filter.TryGetValue(machine.ToLower(), out postman))
                     {
-                        // Alters the list passed in, not a copy; the caller gets the same instance
-                        // back.
+                        // Alters a copy, so the list passed in keeps its subscribers; without a
+                        // filter for the machine the caller gets the same instance back.
+                        listData = toFilter.Copie();
                         listData.RemoveAllBoitePostaleByHomonymExceptThisOne(postman);
                         Trace.WriteLineIf(m_Traqueur.TraceVerbose, new Stamp(String.Format("<ReplayMode/>: Filtering for {0}", machine)));
                     }
