@@ -21,9 +21,9 @@ namespace Cyravo.CymeVo
 		/// <summary>
 		/// Dictionnaire des éléments de description de chaque type de message
 		/// </summary>
-		private static Dictionary<string, List<KeyValuePair<string, string>>> m_EventsDefs = null;
+		private static volatile Dictionary<string, List<KeyValuePair<string, string>>> m_EventsDefs = null;
 
-		private static string[] m_EventTypes = null;
+		private static volatile string[] m_EventTypes = null;
 		private static string m_Type = null;
 
 		private static string m_Format = "1";
@@ -191,8 +191,9 @@ namespace Cyravo.CymeVo
 			{
 				if (m_EventTypes == null && EventsDefs.Count > 0)
 				{
-					m_EventTypes = new string[EventsDefs.Count];
-					EventsDefs.Keys.CopyTo(m_EventTypes, 0);
+					string[] eventTypes = new string[EventsDefs.Count];
+					EventsDefs.Keys.CopyTo(eventTypes, 0);
+					m_EventTypes = eventTypes;
 				}
 				return m_EventTypes;
 			}
@@ -222,7 +223,7 @@ namespace Cyravo.CymeVo
 									m_Format = format;
 								}
 
-								m_EventsDefs = new Dictionary<string, List<KeyValuePair<string, string>>>();
+								Dictionary<string, List<KeyValuePair<string, string>>> eventsDefs = new Dictionary<string, List<KeyValuePair<string, string>>>();
 
 								foreach (XmlElement evDefElement in eventsDefsDoc.DocumentElement.SelectNodes("./EVENTDEF"))
 								{
@@ -241,9 +242,10 @@ namespace Cyravo.CymeVo
 
 									if (clefs != null && clefs.Count > 0)
 									{
-										m_EventsDefs[evType] = clefs;
+										eventsDefs[evType] = clefs;
 									}
 								}
+								m_EventsDefs = eventsDefs;
 							}
 							catch (Exception err)
 							{
