@@ -270,7 +270,7 @@ namespace Cyravo.CymeVo
           {
           lBackup = new List<FifoElem<T>>();
           // Any unreadable file is deleted and marks the load as erroneous. That skips gap
-          // analysis and keeps the Simple renumbering path.
+          // analysis and renumbers the rest on the Simple path.
           string[] lFileNames = Directory.GetFiles(Folder, Name + "*_X*.xml");
           for (int i = 0; i < lFileNames.Length; i++)
             {
@@ -282,6 +282,7 @@ namespace Cyravo.CymeVo
             catch (Exception e)
               {
               hasError = true;
+              hasTransformed = true;
               try
                 {
                 File.Delete(fichier);

@@ -76,6 +76,12 @@ namespace Cyravo.CymeVo.Tests
             File.Delete(Path.Combine(m_Folder, "Fifo", "Fifo_Elem_X0003.xml"));
 
             Assert.Equal(new[] { "m4", "m2", "m0" }, Machines(Open(5)));
+
+            fifo.Clear();
+            Fill(fifo, "a", "b", "c", "d");
+            File.WriteAllText(Path.Combine(m_Folder, "Fifo", "Fifo_Elem_X0001.xml"), "unreadable");
+            Assert.True(Open(5).Insert(Event("e", 0)));
+            Assert.Equal(new[] { "a", "c", "d", "e" }, Machines(Open(5)));
         }
 
         [Fact]
