@@ -131,6 +131,8 @@ namespace Cyravo.CymeVo
           foreach (var elem in m_Events)
             elem.SaveImage(FolderName);
         }
+        // A dirty queue skips the gap scan below and is renumbered as a Simple run.
+        somethingHasBeenRepaired = m_FifoDirty;
         if (m_Events.Count > 0)
         {
           m_Events.Sort(FifoElem.ByIndex);
@@ -160,7 +162,10 @@ namespace Cyravo.CymeVo
                   if (m_Depth < lastEventIndex)
                   {
                     if (m_Depth < m_Events.Count)
+                    {
                       Trace.WriteLineIf(m_Traqueur.TraceWarning, new Stamp("<NgcEventsFifo/>: FIFO {0} ({1} existing elements, type=Loop) cannot be sized down to {2}.", Name, lastEventIndex, m_Depth));
+                      m_Depth = lastEventIndex;
+                    }
                     else
                     {
                       somethingHasBeenRepaired = true;
@@ -427,11 +432,13 @@ namespace Cyravo.CymeVo
           try
           {
             var elem = new FifoElem(Path.Combine(FolderName, _FileName(InsertIndex)), ev);
-            // The file is written before the slot is filled, so an event that fails to serialize
-            // never enters the ring.
-            elem.SaveImage(FolderName);
-            m_Fifo[InsertIndex++] = elem;
-            result = true;
+            // The file is written before the slot is filled, so an event whose file cannot be
+            // written never enters the ring.
+            if (elem.SaveImage(FolderName))
+            {
+              m_Fifo[InsertIndex++] = elem;
+              result = true;
+            }
           }
           catch (Exception e)
           {
