@@ -3,6 +3,7 @@ using System.Collections;
 using System.Diagnostics;
 using System.Xml;
 using System.Globalization;
+using System.Linq;
 
 namespace Cyravo.CymeVo
 {
@@ -234,7 +235,7 @@ namespace Cyravo.CymeVo
 				if(_XmlEvent != null)
 				{
 					//nettoyage de l'existant : on élimine les Url connues
-					foreach(XmlNode n in _XmlEvent.SelectNodes("./TARGET"))
+					foreach(XmlNode n in _XmlEvent.SelectNodes("./TARGET").Cast<XmlNode>().ToArray())
 					{
 						_XmlEvent.RemoveChild(n);
 					}
@@ -321,7 +322,7 @@ namespace Cyravo.CymeVo
 					try
 					{
 						//nettoyage de l'existant : on élimine tous les 'embedded comments'
-						foreach(XmlNode n in _XmlEvent.SelectNodes("./EV_EXT"))
+						foreach(XmlNode n in _XmlEvent.SelectNodes("./EV_EXT").Cast<XmlNode>().ToArray())
 						{
 							_XmlEvent.RemoveChild(n);
 						}

@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Xml;
 
 namespace Cyravo.CymeVo
@@ -939,7 +940,7 @@ namespace Cyravo.CymeVo
                 {
                     // The matching nodes are gathered before any are removed, so removing them
                     // during the loop does not skip any.
-                    var comments = this._Event.SelectNodes(@"./EV_EXT");
+                    var comments = this._Event.SelectNodes(@"./EV_EXT").Cast<XmlNode>().ToArray();
                     foreach (XmlNode node in comments)
                     {
                         this._Event.RemoveChild(node);
