@@ -166,7 +166,8 @@ namespace Cyravo.CymeVo
 
         public void Clear()
         {
-            if (m_State == State.Running)
+            // A pipe of depth 0 has no FIFO, so there is nothing to clear.
+            if (m_State == State.Running && m_Tournee != null)
             {
                 m_State = State.Cleaning;
                 m_Detente.Set();
@@ -462,9 +463,9 @@ namespace Cyravo.CymeVo
             }
             set
             {
+                _NotifFactory = value;
                 if (value != null)
                 {
-                    _NotifFactory = value;
                     // The event factory stamps new events with this creator, and the same creator
                     // supplies the StillAlive fields.
                     MyEventFactory.Creator = value.Creator;

@@ -109,6 +109,9 @@ namespace Cyravo.CymeVo.Tests
 
             Assert.Contains(marker, m_Store.Text());
             Assert.Equal(-1, pipe.Count);
+
+            pipe.Clear();
+            Assert.True(pipe.Poste(Helpers.Event("Piped", marker + "again")));
         }
 
         [Fact]
