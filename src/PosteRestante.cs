@@ -186,6 +186,8 @@ namespace Cyravo.CymeVo
 					catch (Exception e)
 					{
 						Console.WriteLine("PosteRestante: cannot close writer.\n{0} / {1}", e.GetType(), e.Message);
+						try { writerPasAPas.Close(); }
+						catch { }
 					}
 					writerPasAPas = null;
 				} // if
