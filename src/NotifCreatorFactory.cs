@@ -116,10 +116,12 @@ namespace Cyravo.CymeVo
 			string url = ngvServer.ServerURL;
 			int index = url.IndexOf("://");
 			int offset = index + "://".Length;
-			if( offset > 0 )
+			if( index >= 0 )
 			{
 				url = url.Substring(offset);
-				index = url.IndexOf(":");
+				// The host ends at the port, at the path or at the end of the URL.
+				index = url.IndexOfAny(new char[] { ':', '/' });
+				if( index < 0 ) index = url.Length;
 				if( index > 0 )
 				{
 					url = url.Substring(0, index);

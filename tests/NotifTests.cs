@@ -105,6 +105,8 @@ namespace Cyravo.CymeVo.Tests
             Assert.Equal(factory.Create("HOSTA", "master", "main", "sn1").Id, fromServer.Id);
             Assert.Equal("hostA", fromServer.Host);
             Assert.Equal("Master", fromServer.Class);
+            Assert.Equal("hostB", factory.Create(new NgvServer("http://hostB/Service", NgvServer.EServerType.Master, "Main"), "SN2").Host);
+            Assert.Null(factory.Create(new NgvServer("hostA:8085/Service", NgvServer.EServerType.Master, "Main"), "SN1"));
             Assert.True(factory.CreateKey(CreatorA.Id).Equals(CreatorA));
             Assert.NotEqual(CreatorA.Id, factory.Create("hostA", "Server").Id);
 
