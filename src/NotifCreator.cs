@@ -11,6 +11,7 @@ namespace Cyravo.CymeVo
 		: INotifCreator
 	{
 		#region membres
+		[ThreadStatic]
 		private static MD5 _Hasher;
 
 		private string _Host;

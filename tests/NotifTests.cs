@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Xml;
 using Cyravo.Ngv;
 using Xunit;
@@ -109,6 +111,9 @@ namespace Cyravo.CymeVo.Tests
             Assert.Null(factory.Create(new NgvServer("hostA:8085/Service", NgvServer.EServerType.Master, "Main"), "SN1"));
             Assert.True(factory.CreateKey(CreatorA.Id).Equals(CreatorA));
             Assert.NotEqual(CreatorA.Id, factory.Create("hostA", "Server").Id);
+            var ids = new string[100000];
+            Parallel.For(0, ids.Length, i => ids[i] = new NotifCreator("hostA", "Server", "Main", "SN1").Id);
+            Assert.Equal(new[] { CreatorA.Id }, ids.Distinct());
 
             var doc = new XmlDocument();
             doc.LoadXml("<ROOT/>");
