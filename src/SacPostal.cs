@@ -346,6 +346,8 @@ namespace Cyravo.CymeVo
 				{
 					object[] oArgs = { e.GetType(), e.Message };
 					System.Diagnostics.Trace.WriteLineIf(m_Traqueur.TraceWarning, new Cyravo.Ngv.Traqueur.Stamp("<TourneeDuFacteur/>: {0} - {1}", oArgs));
+					// la tournée interrompue est terminée : la suivante pourra partir
+					EndSend();
 				}
 			}
 			System.Diagnostics.Trace.WriteLineIf(m_Traqueur.TraceInfo, new Cyravo.Ngv.Traqueur.Stamp("<TourneeDuFacteur/>: Thread stopped."));

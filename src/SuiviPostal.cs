@@ -175,7 +175,7 @@ namespace Cyravo.CymeVo
 						// A l'eventuelle prochaine réapparation du listener, l'evènement arrivera à bon port
 						Retries = Retries;
 					}
-					else
+					else if (Retries > 0)
 					{
 						Retries--;
 					}
