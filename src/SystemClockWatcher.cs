@@ -11,13 +11,14 @@ namespace Cyravo.CymeVo
 	public class SystemClockWatcher : IDisposable
 	{
 		#region members
-		int m_LastRefMillisecondes;
+		long m_LastRefMillisecondes;
 		DateTimeOffset m_LastRefDate;
 		/// <summary>
-		/// Reference pair captured at construction. TickCount is monotonic but wraps after about
-		/// 24.9 days, while UtcNow follows clock adjustments.
+		/// Reference pair captured at construction. The stopwatch counts the milliseconds since
+		/// then and does not wrap, while UtcNow follows clock adjustments.
 		/// </summary>
-		int m_RefMillisecondes = Environment.TickCount;
+		System.Diagnostics.Stopwatch m_Chrono = System.Diagnostics.Stopwatch.StartNew();
+		long m_RefMillisecondes = 0;
 		DateTimeOffset m_RefDate = DateTimeOffset.UtcNow;
 
 		private static System.Diagnostics.TraceSwitch m_Traqueur = TraqueSwitch.GetSwitch("System", System.Diagnostics.TraceLevel.Info);
@@ -99,7 +100,7 @@ namespace Cyravo.CymeVo
 			try
 			{
 				DateTimeOffset dRefDate = DateTimeOffset.UtcNow;
-				int iTicks = Environment.TickCount;
+				long iTicks = m_Chrono.ElapsedMilliseconds;
 
 				// Suivi du système
 				long dur = iTicks - m_RefMillisecondes;
