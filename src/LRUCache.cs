@@ -242,9 +242,16 @@ namespace Cyravo.CymeVo
                 {   // One entry is to be unloaded. Make sure we call Unload before removing it.
                     LruCachable<TValue> lRULoader = m_Cache[bestKey];
                     // Removed before Unload, so an exception from Unload cannot leave the entry in
-                    // place and stall the loop.
+                    // place and stall the loop; it is traced, and the insertion goes on.
                     m_Cache.Remove(bestKey);
-                    lRULoader.Unload();
+                    try
+                    {
+                        lRULoader.Unload();
+                    }
+                    catch (Exception x)
+                    {
+                        Trace.WriteLineIf(m_Traqueur.TraceError, new Stamp("<LruCache/>: {0}", x));
+                    }
                 }
                 else
                 {

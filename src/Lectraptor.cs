@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using System.IO;
 using System.Security.Cryptography;
@@ -147,7 +148,7 @@ namespace Cyravo.CymeVo
 			XmlNamespaceManager nsmgr = new XmlNamespaceManager(toDecrypt.NameTable);
 			nsmgr.AddNamespace("w3", "http://www.w3.org/2001/04/xmlenc#");
 
-			foreach (XmlElement element in toDecrypt.DocumentElement.SelectNodes("//w3:EncryptedData", nsmgr))
+			foreach (XmlElement element in toDecrypt.DocumentElement.SelectNodes("//w3:EncryptedData", nsmgr).Cast<XmlElement>().ToArray())
 			{
 				Decrypt(element);
 			}
