@@ -52,8 +52,7 @@ namespace Cyravo.CymeVo
     private void _ForgetBackup()
     {
       var backup = Path.Combine(FolderName, string.Format("{0}_fifo.xml", Name));
-      var whatever = File.Exists(backup);
-      if (whatever)
+      if (File.Exists(backup))
       {
         try
         {
@@ -279,8 +278,7 @@ namespace Cyravo.CymeVo
                   // after the purge above.
                   if (i >= m_InsertIndex)
                   {
-                    var evt = m_Events[i];
-                    evt.Index += fixup;
+                    m_Events[i].Index += fixup;
                   }
                   m_Events[i].SaveImage(FolderName);
                 }
@@ -605,12 +603,9 @@ namespace Cyravo.CymeVo
         m_FifoName = _InitFifoName(fileName);
         m_FolderName = Path.GetDirectoryName(fileName);
         var parsedEvent = new NgcEvent(File.ReadAllText(fileName));
-        var evDate = DateTimeOffset.Parse(parsedEvent.GetValue("Date"));
-        var evExtKey = int.Parse(parsedEvent.GetValue("ExtKey"));
-
         m_Event = parsedEvent;
-        m_EventDate = evDate;
-        m_EventExtKey = evExtKey;
+        m_EventDate = DateTimeOffset.Parse(parsedEvent.GetValue("Date"));
+        m_EventExtKey = int.Parse(parsedEvent.GetValue("ExtKey"));
       }
 
       public FifoElem(string fileName, INgcEvent ev)
@@ -619,12 +614,9 @@ namespace Cyravo.CymeVo
         m_Index    = _InitIndex(fileName);
         m_FifoName = _InitFifoName(fileName);
         m_FolderName = Path.GetDirectoryName(fileName);
-        var evDate = DateTimeOffset.Parse(ev.GetValue("Date"));
-        var evExtKey = int.Parse(ev.GetValue("ExtKey"));
-
         m_Event = ev;
-        m_EventDate = evDate;
-        m_EventExtKey = evExtKey;
+        m_EventDate = DateTimeOffset.Parse(ev.GetValue("Date"));
+        m_EventExtKey = int.Parse(ev.GetValue("ExtKey"));
       }
 
       public FifoElem(string fileName, XmlElement elem)
@@ -634,12 +626,9 @@ namespace Cyravo.CymeVo
         m_FifoName = _InitFifoName(fileName);
         m_FolderName = Path.GetDirectoryName(fileName);
         var parsedEvent = new NgcEvent(elem.SelectSingleNode("NGCEVENT") as XmlElement);
-        var evDate = DateTimeOffset.Parse(parsedEvent.GetValue("Date"));
-        var evExtKey = int.Parse(parsedEvent.GetValue("ExtKey"));
-
         m_Event = parsedEvent;
-        m_EventDate = evDate;
-        m_EventExtKey = evExtKey;
+        m_EventDate = DateTimeOffset.Parse(parsedEvent.GetValue("Date"));
+        m_EventExtKey = int.Parse(parsedEvent.GetValue("ExtKey"));
       }
 
       private string _FileName(int index)
@@ -700,22 +689,22 @@ namespace Cyravo.CymeVo
       /// </summary>
       public bool DeleteFile(string folder)
       {
-        bool flag;
+        bool result;
         try
         {
-          string str = Path.Combine(folder, m_FileName);
-          if (File.Exists(str))
+          var path = Path.Combine(folder, m_FileName);
+          if (File.Exists(path))
           {
-            File.Delete(str);
+            File.Delete(path);
           }
-          flag = true;
+          result = true;
         }
-        catch (Exception exception)
+        catch (Exception e)
         {
-          flag = false;
-          Trace.WriteLineIf(NgcEventFifo.m_Traqueur.TraceError, new Stamp("<NgcEventsFifo/>: Cannot remove file {0}: {1} - {2}", m_FileName, exception.GetType(), exception.Message));
+          result = false;
+          Trace.WriteLineIf(NgcEventFifo.m_Traqueur.TraceError, new Stamp("<NgcEventsFifo/>: Cannot remove file {0}: {1} - {2}", m_FileName, e.GetType(), e.Message));
         }
-        return flag;
+        return result;
       }
 
       public bool SaveImage(string folder)
