@@ -111,7 +111,7 @@ namespace Cyravo.CymeVo
             var fact = new NgcEventFactory();
             var evt = fact.CreateFromType("Notif");
             this._Doc = new XmlDocument();
-            this._Doc.LoadXml(((IXmlable)evt).ToXml());
+            this._Doc.LoadXml(evt.ToXml());
             // _Event stays null if the document has no NGCEVENT child. In that case GetValue
             // returns null and SetValue does nothing.
             this._Event = this._Doc.DocumentElement.SelectSingleNode("./NGCEVENT") as XmlElement;
@@ -127,7 +127,7 @@ namespace Cyravo.CymeVo
         ///     Notif constructor for initiating a "routing source"         ///
         /// </summary>
         public Notif(INotifCreator creator, INotifCode notifCode)
-            : this(creator, notifCode, (string[])null, (INotif)null, Notif._DefaultUidGenerator)
+            : this(creator, notifCode, null, null, Notif._DefaultUidGenerator)
         {
         }
 
@@ -135,7 +135,7 @@ namespace Cyravo.CymeVo
         /// Notif constructor for initiating a "routing source"
         /// </summary>
         public Notif(INotifCreator creator, INotifCode notifCode, string[] notifInfos)
-            : this(creator, notifCode, notifInfos, (INotif)null, Notif._DefaultUidGenerator)
+            : this(creator, notifCode, notifInfos, null, Notif._DefaultUidGenerator)
         {
         }
 
@@ -174,7 +174,7 @@ namespace Cyravo.CymeVo
         /// Notif constructor for initiating a "routing source"
         /// </summary>
         public Notif(INotifCreator creator, INotifCode notifCode, IUidGenerator uidGenerator)
-            : this(creator, notifCode, (string[])null, (INotif)null, uidGenerator)
+            : this(creator, notifCode, null, null, uidGenerator)
         {
         }
 
@@ -369,13 +369,13 @@ namespace Cyravo.CymeVo
         /// NotifCode and NotifInfos are those of the destination
         /// </remarks>
         public Notif(INotifCreator creator, INotifCode notifCode, string[] notifInfos, IUidGenerator uidGenerator)
-            : this(creator, notifCode, notifInfos, (INotif)null, uidGenerator)
+            : this(creator, notifCode, notifInfos, null, uidGenerator)
         {
         }
 
         // CreatorNotifId necessaire en standard
         public Notif(INotifCreator creator, INotifCode notifCode, string[] notifInfos, string creatorNotifId)
-            : this(creator, notifCode, notifInfos, (INotif)null, Notif._DefaultUidGenerator)
+            : this(creator, notifCode, notifInfos, null, Notif._DefaultUidGenerator)
         {
             // This runs after the chained constructor has already generated a UID and replaces it.
             // The setter rejects null or empty values.
@@ -433,7 +433,7 @@ namespace Cyravo.CymeVo
 
         // CreatorNotifId et userName necessaire en standard
         public Notif(INotifCreator creator, INotifCode notifCode, string[] notifInfos, string creatorNotifId, string userName)
-            : this(creator, notifCode, notifInfos, (INotif)null, Notif._DefaultUidGenerator)
+            : this(creator, notifCode, notifInfos, null, Notif._DefaultUidGenerator)
         {
             // This replaces the UID that the chained constructor generated.
             this.CreatorNotifId = creatorNotifId;

@@ -86,7 +86,7 @@ namespace Cyravo.CymeVo
 			/// <returns></returns>
 			public bool Equals(INotifCreator x, INotifCreator y)
 			{
-				return ((IComparable<INotifCreator>)x).CompareTo(y) == 0;
+				return x.CompareTo(y) == 0;
 			}
 			#endregion
 

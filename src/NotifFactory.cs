@@ -27,7 +27,7 @@ namespace Cyravo.CymeVo
         #region Constructors
 
         public NotifFactory(INotifCreator creator)
-            : this(creator, (IUidGenerator)null)
+            : this(creator, null)
         {
         }
 
@@ -49,7 +49,7 @@ namespace Cyravo.CymeVo
         }
 
         public NotifFactory(INotifCreator creator, INotifCreatorFactory creatorFactory, INotifCodeFactory codeFactory)
-            : this(creator, (IUidGenerator)null)
+            : this(creator, null)
         {
             // These checks run after the chained constructor has already set the creator and the
             // UID generator.
