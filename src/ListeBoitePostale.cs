@@ -223,7 +223,7 @@ namespace Cyravo.CymeVo
 		/// </summary>
 		internal BoitePostale	RemoveBoitePostaleByHomonym(BoitePostale boite)
 		{
-			BoitePostale boite2 = null, bp;
+			BoitePostale boite2 = null;
 			BoitePostale result = null;
 
 			if(boite != null)
@@ -234,10 +234,8 @@ namespace Cyravo.CymeVo
 				{
 					bool found = false;
 
-					foreach(BoitePostale boite3 in m_Boites)
+					foreach(BoitePostale bp in m_Boites)
 					{
-						bp = boite3 as BoitePostale;
-
 						if(bp.IsSameCorrespondant(f1))
 						{
 							found = true;
