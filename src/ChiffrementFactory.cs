@@ -25,9 +25,7 @@ namespace Cyravo.CymeVo
 				throw new NotImplementedException("Cannot specify iV");
 			}
 
-			ILectraptor ng = Create(key);
-
-			return ng;
+			return Create(key);
 		}
 
 		/// <exception cref="NotImplementedException">Always thrown.</exception>

@@ -140,8 +140,7 @@ namespace Cyravo.CymeVo
 		{
 			get
 			{
-				int valeur = _InsertIndex;
-				return valeur;
+				return _InsertIndex;
 			}
 			set
 			{
@@ -169,8 +168,7 @@ namespace Cyravo.CymeVo
 		{
 			get
 			{
-				int valeur = _ExtractIndex;
-				return valeur;
+				return _ExtractIndex;
 			}
 			set
 			{

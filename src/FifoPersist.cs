@@ -628,8 +628,7 @@ namespace Cyravo.CymeVo
       {
       // D4 pads to four digits, so index 7 gives "X0007". Indexes above 9999 just get longer
       // names.
-      string lResult = Name + "_Elem_" + "X" + index.ToString("D4") + ".xml";
-      return lResult;
+      return Name + "_Elem_" + "X" + index.ToString("D4") + ".xml";
       }
 
     private void ForgetBackup()
@@ -783,8 +782,7 @@ namespace Cyravo.CymeVo
         get
           {
           // A new comparer instance is returned on every call.
-          IComparer<FifoElem<U>> lResult = new _byIndex();
-          return lResult;
+          return new _byIndex();
           }
         }
       private class _byIndex : IComparer<FifoElem<U>>
@@ -810,8 +808,7 @@ namespace Cyravo.CymeVo
 
       public static IComparer<FifoElem<U>> ByContent(IComparer<U> customComparer)
         {
-        IComparer<FifoElem<U>> lResult = new _byContent(customComparer);
-        return lResult;
+        return new _byContent(customComparer);
         }
       private class _byContent : IComparer<FifoElem<U>>
         {
@@ -890,8 +887,7 @@ namespace Cyravo.CymeVo
 
       private string FileName(int index)
         {
-        string lResult = m_FifoName + "_Elem_" + "X" + index.ToString("D4") + ".xml";
-        return lResult;
+        return m_FifoName + "_Elem_" + "X" + index.ToString("D4") + ".xml";
         }
 
       }

@@ -25,8 +25,7 @@ namespace Cyravo.CymeVo
             {
                 get
                 {
-                    T payload = m_Payload;
-                    return payload;
+                    return m_Payload;
                 }
 
                 set

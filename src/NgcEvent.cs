@@ -421,8 +421,7 @@ namespace Cyravo.CymeVo
 		{
             get
             {
-                XmlElement ret = _XmlEvent.SelectSingleNode("./MESSAGE") as XmlElement;
-                return ret;
+                return _XmlEvent.SelectSingleNode("./MESSAGE") as XmlElement;
             }
             set
             {

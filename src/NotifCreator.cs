@@ -89,8 +89,7 @@ namespace Cyravo.CymeVo
 			byte[] strBytes = Encoding.UTF8.GetBytes(str.ToCharArray());
 			byte[] hashBytes = _Hasher.ComputeHash(strBytes);
 
-			string hashString = Convert.ToBase64String(hashBytes, 0, hashBytes.Length, Base64FormattingOptions.None);
-			return hashString;
+			return Convert.ToBase64String(hashBytes, 0, hashBytes.Length, Base64FormattingOptions.None);
 
 		}
 

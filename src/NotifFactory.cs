@@ -135,9 +135,7 @@ namespace Cyravo.CymeVo
             {
                 throw new ArgumentNullException("creatorNotifId must be a valid Id.");
             }
-            INotif notif = new Notif(this._Creator, notifCode, notifInfos, creatorNotifId);
-
-            return notif;
+            return new Notif(this._Creator, notifCode, notifInfos, creatorNotifId);
         }
 
         /// <summary>
@@ -155,9 +153,7 @@ namespace Cyravo.CymeVo
             {
                 throw new ArgumentNullException("creatorNotifId must be a valid Id.");
             }
-            INotif notif = new Notif(this._Creator, notifCode, notifInfos, creatorNotifId, userName);
-
-            return notif;
+            return new Notif(this._Creator, notifCode, notifInfos, creatorNotifId, userName);
         }
 
         /// <summary>
