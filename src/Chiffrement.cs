@@ -26,7 +26,7 @@ namespace Cyravo.CymeVo
 		#endregion
 		#region class constructors
 		/// <summary>
-		/// <para>Initalizes a new instance of the TripleDESCryptoHelper class.</para>
+		/// <para>Initalizes a new instance of the Chiffrement class.</para>
 		/// </summary>
 		/// <!--
 		/// This is the default constructor that uses the default key.
@@ -36,7 +36,7 @@ namespace Cyravo.CymeVo
 		}
 
 		/// <summary>
-		/// <para>Initalizes a new instance of the TripleDESCryptoHelper class.</para>
+		/// <para>Initalizes a new instance of the Chiffrement class.</para>
 		/// </summary>
 		/// <param name="key">
 		/// <para>Type: <see cref="System.String">String</see></para>

@@ -44,11 +44,11 @@ namespace Cyravo.CymeVo
                 {
                     DateTimeOffset lastSeenAt;
                     if (m_LruCachable != null)
-                    {   // This is ILSLruCachable. Returns payload information.
+                    {   // This is ILruCachable. Returns payload information.
                         lastSeenAt = m_LruCachable.LastRecentlyUsedAt;
                     }
                     else
-                    {   // Not ILSLruCachable. Returns wrapper information.
+                    {   // Not ILruCachable. Returns wrapper information.
                         lastSeenAt = m_LastAccessedAt;
                     }
                     return lastSeenAt;
@@ -57,23 +57,23 @@ namespace Cyravo.CymeVo
                 set
                 {
                     if (m_LruCachable != null)
-                    {   // This is ILSLruCachable. Storm payload information with this value.
+                    {   // This is ILruCachable. Store payload information with this value.
                         m_LruCachable.LastRecentlyUsedAt = value;
                     }
                     else
-                    {   // Not ILSLruCachable. Storm wrapper information with this value.
+                    {   // Not ILruCachable. Store wrapper information with this value.
                         m_LastAccessedAt = value;
                     }
                 }
             }
 
             /// <summary>
-            /// ILsCachable implementation - This method is called by the LsLruCache on this instance
+            /// ICachable implementation - This method is called by the LruCache on this instance
             /// </summary>
             public void Unload()
             {
                 if (m_LruCachable != null)
-                {   // This is an LsLruCachable. Dump payload.
+                {   // This is an ILruCachable. Dump payload.
                     m_LruCachable.Unload();
                 }
             }

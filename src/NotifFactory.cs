@@ -159,7 +159,7 @@ namespace Cyravo.CymeVo
         /// <summary>
         /// Creates a Notif from a given originNotifid
         /// </summary>
-        /// <param name="originCreator">    The INotifCretor of the origin</param>
+        /// <param name="originCreator">    The INotifCreator of the origin</param>
         /// <param name="originNotifId">    The UID of the originating Notif</param>
         public INotif CreateFromOriginNotifId(INotifCode notifCode, string[] notifInfos, INotifCreator originCreator, string originNotifId)
         {
